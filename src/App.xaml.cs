@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FenraTia;
+
+public partial class App : Application
+{
+}
