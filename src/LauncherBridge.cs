@@ -332,9 +332,9 @@ namespace FenraTia
                 {
                     try
                     {
-                        // Backslashes and double quotes are replaced so the message can sit inside
-                        // the JSON literal in the script string.
-                        string safeMsg = ex.Message.Replace("\\", "/").Replace("\"", "'");
+                        // Backslashes and double quotes are replaced and line breaks escaped so the
+                        // message can sit inside the JSON literal in the script string.
+                        string safeMsg = ex.Message.Replace("\\", "/").Replace("\"", "'").Replace("\r", "\\r").Replace("\n", "\\n");
                         _window.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             try

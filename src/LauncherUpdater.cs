@@ -91,6 +91,7 @@ public static class LauncherUpdater
             var scriptPath = Path.Combine(work, "update.cmd");
             var script = new StringBuilder();
             script.AppendLine("@echo off");
+            script.AppendLine("chcp 65001 >nul");
             script.AppendLine("timeout /t 1 /nobreak >nul");
             script.AppendLine("taskkill /F /IM FenraTia.exe >nul 2>&1");
             script.AppendLine("timeout /t 1 /nobreak >nul");

@@ -190,7 +190,7 @@ public partial class MainWindow : Window
 
             var sideLoaderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebView2Loader.dll");
             var targetLoaderPath = Path.Combine(targetDir, "WebView2Loader.dll");
-            var loaderStream = assembly.GetManifestResourceStream("FenraTia.WebView2Loader.dll");
+            using var loaderStream = assembly.GetManifestResourceStream("FenraTia.WebView2Loader.dll");
             if (loaderStream != null)
             {
                 var loaderBytes = new byte[loaderStream.Length];
@@ -205,16 +205,20 @@ public partial class MainWindow : Window
                 {
                     var relativePath = resourceName.Substring(resourceName.IndexOf(".ui.") + 4);
                     var destinationPath = Path.Combine(targetDir, relativePath);
-                    using (var stream = assembly.GetManifestResourceStream(resourceName))
+                    try
                     {
-                        if (stream != null)
+                        using (var stream = assembly.GetManifestResourceStream(resourceName))
                         {
-                            using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write))
+                            if (stream != null)
                             {
-                                stream.CopyTo(fileStream);
+                                using (var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write))
+                                {
+                                    stream.CopyTo(fileStream);
+                                }
                             }
                         }
                     }
+                    catch { }
                 }
             }
         }

@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
@@ -200,6 +203,26 @@ public class LauncherTests : IDisposable
         Assert.Contains("hash mismatch, update skipped", File.ReadAllText(log));
     }
 
+    [Fact]
+    public async Task Updater_UpdateScript_ReadsFolderNamesWithTurkishLetters()
+    {
+        var temp = Path.Combine(GameDir, "Geçici Çağrı");
+        Directory.CreateDirectory(temp);
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true)) archive.CreateEntry("FenraTia.exe");
+        _server.Files["/files/launcher/launcher-10.zip"] = zip.ToArray();
+        _server.Respond = _ => (200, "{\"version\":10,\"zip\":\"launcher/launcher-10.zip\",\"sha256\":\"" + Convert.ToHexString(SHA256.HashData(zip.ToArray())) + "\"}");
+        var previous = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", temp);
+        try { await LauncherUpdater.TryUpdateAsync(); }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", previous); }
+
+        // cmd reads a script in the console's code page, so the UTF-8 text must follow a switch to it.
+        var script = File.ReadAllLines(Path.Combine(temp, "FenraTiaUpdate", "update.cmd"), new UTF8Encoding(false, true)).ToList();
+        var robocopy = script.FindIndex(line => line.StartsWith("robocopy") && line.Contains(temp));
+        Assert.InRange(script.IndexOf("chcp 65001 >nul"), 0, robocopy - 1);
+    }
+
     private static string Entry(string path, string content) =>
-        $"{{\"Path\":\"{path}\",\"Size\":{content.Length},\"Sha256\":\"{Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(content)))}\"}}";
+        $"{{\"Path\":\"{path}\",\"Size\":{content.Length},\"Sha256\":\"{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(content)))}\"}}";
 }

@@ -19,6 +19,7 @@ public sealed class LoopbackServer : IDisposable
 
     public Func<string, (int Status, string Body)> Respond = _ => (404, "");
     public readonly List<(string Path, string Body)> Requests = new();
+    public readonly Dictionary<string, byte[]> Files = new();
 
     public LoopbackServer()
     {
@@ -50,7 +51,7 @@ public sealed class LoopbackServer : IDisposable
             lock (Requests) Requests.Add((path, body));
             var (status, text) = Respond(path);
             context.Response.StatusCode = status;
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
+            await context.Response.OutputStream.WriteAsync(Files.TryGetValue(path, out var file) ? file : Encoding.UTF8.GetBytes(text));
             context.Response.Close();
         }
     }
