@@ -213,7 +213,7 @@ namespace FenraTia
                     MainWindow.ReleaseCapture();
                     // ReleaseCapture frees the mouse, then WM_NCLBUTTONDOWN (0xA1) with HTCAPTION
                     // (2) makes Windows treat the press as a title-bar drag.
-                    MainWindow.SendMessage(helper.Handle, 0xA1, 0x2, 0);
+                    MainWindow.SendMessage(helper.Handle, MainWindow.WM_NCLBUTTONDOWN, MainWindow.HTCAPTION, 0);
                 }
                 catch { }
             });

@@ -235,7 +235,7 @@ public partial class MainWindow : Window
             {
                 var helper = new WindowInteropHelper(this);
                 ReleaseCapture();
-                SendMessage(helper.Handle, WM_NCLBUTTONDOWN, (nint)HTCAPTION, 0);
+                SendMessage(helper.Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);
             }
             catch
             {
