@@ -260,19 +260,19 @@ namespace FenraTia
                 // The game directory is searched first and the launcher's own directory second. If
                 // both miss, the warning shows the launcher-directory path.
                 string gameDir = LauncherConfig.GameDirectory;
-                string configExePath = System.IO.Path.Combine(gameDir, "NtConfig.exe");
+                string configExePath = Path.Combine(gameDir, "NtConfig.exe");
                 
-                if (!System.IO.File.Exists(configExePath))
+                if (!File.Exists(configExePath))
                 {
-                    configExePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NtConfig.exe");
+                    configExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NtConfig.exe");
                 }
 
-                if (System.IO.File.Exists(configExePath))
+                if (File.Exists(configExePath))
                 {
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = configExePath,
-                        WorkingDirectory = System.IO.Path.GetDirectoryName(configExePath) ?? gameDir,
+                        WorkingDirectory = Path.GetDirectoryName(configExePath) ?? gameDir,
                         UseShellExecute = true
                     });
                 }
@@ -312,7 +312,7 @@ namespace FenraTia
                                 // Progress is serialized on the worker thread, and only the script
                                 // call is marshalled to the UI thread. CoreWebView2 is null until
                                 // the browser is initialised, and then the update is skipped.
-                                var jsonProgress = System.Text.Json.JsonSerializer.Serialize(progress);
+                                var jsonProgress = JsonSerializer.Serialize(progress);
                                 _window.Dispatcher.BeginInvoke(new Action(() =>
                                 {
                                     try
@@ -359,7 +359,7 @@ namespace FenraTia
         {
             // Returns the text "null" so the page can parse it as JSON null.
             if (_downloadManager == null) return "null";
-            return System.Text.Json.JsonSerializer.Serialize(_downloadManager.GetCurrentProgress());
+            return JsonSerializer.Serialize(_downloadManager.GetCurrentProgress());
         }
     }
 }

@@ -65,9 +65,9 @@ public partial class MainWindow : Window
     {
         try
         {
-            var lnkPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "MelroRen.lnk");
-            var exePath = Environment.ProcessPath ?? System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenraTia.exe");
-            if (!System.IO.File.Exists(lnkPath) && System.IO.File.Exists(exePath))
+            var lnkPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "MelroRen.lnk");
+            var exePath = Environment.ProcessPath ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenraTia.exe");
+            if (!File.Exists(lnkPath) && File.Exists(exePath))
             {
                 var wshType = Type.GetTypeFromProgID("WScript.Shell");
                 if (wshType != null)
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
                     {
                         dynamic sc = wsh.CreateShortcut(lnkPath);
                         sc.TargetPath = exePath;
-                        sc.WorkingDirectory = System.IO.Path.GetDirectoryName(exePath);
+                        sc.WorkingDirectory = Path.GetDirectoryName(exePath);
                         sc.Description = "MelroRen MMORPG Launcher";
                         sc.Save();
                     }
