@@ -146,7 +146,7 @@ namespace FenraTia
                     // ── HWID Kontrolü (Login'den Önce) ──
                     try
                     {
-                        var hwidPayload = JsonSerializer.Serialize(new { username = username, hwid = hwid });
+                        var hwidPayload = JsonSerializer.Serialize(new { username, hwid });
                         var hwidContent = new StringContent(hwidPayload, Encoding.UTF8, "application/json");
                         // The device check has its own 5-second limit, shorter than the client's
                         // 15-second timeout.
